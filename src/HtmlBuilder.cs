@@ -35,11 +35,11 @@ public static class HtmlBuilder
         if (_tracker != null)
         {
             var cur = _tracker.GetCurrentSegment();
-            var curName = cur.docName; var curState = cur.state;
-            long curSeconds = cur.segSeconds;
+            var curName = cur.doc; var curState = cur.state;
+            long curSeconds = cur.start;
             currentFileId = _tracker.GetCurrentFileId();
-            // The current segment is only merged when it has a name, a state and a positive
-            // length. A zero-second segment would add an empty row.
+            // The current segment is only merged when it has a name, a state and a start time. A
+            // start of 0 means no segment is open.
             if (curName != null && curState != null && curSeconds > 0)
             {
                 currentDoc = curName;
@@ -69,7 +69,7 @@ public static class HtmlBuilder
         catch { }
 
         if (currentDoc != null && currentState != null)
-            rows.Add((currentState, currentFileId ?? "", currentDoc, currentSegSec, now));
+            rows.Add((currentDoc, currentFileId ?? "", currentState, currentSegSec, now));
 
         // ── Group segments by (file, doc) ──
         var grouped = new Dictionary<string, List<(string state, long startTs, long endTs)>>();
@@ -358,8 +358,8 @@ function selectSession(sessionKey, row) {{
         if (_tracker != null)
         {
             var cur = _tracker.GetCurrentSegment();
-            var curName = cur.docName; var curState = cur.state;
-            long curSeconds = cur.segSeconds;
+            var curName = cur.doc; var curState = cur.state;
+            long curSeconds = cur.start;
             currentFileId = _tracker.GetCurrentFileId();
             if (curName != null && curState != null && curSeconds > 0)
             {
@@ -391,7 +391,7 @@ function selectSession(sessionKey, row) {{
         catch { }
 
         if (currentDoc != null && currentState != null)
-            rows.Add((currentState, currentFileId ?? "", currentDoc, currentSegSec, now));
+            rows.Add((currentDoc, currentFileId ?? "", currentState, currentSegSec, now));
 
         var grouped = new Dictionary<string, List<(string state, long startTs, long endTs)>>();
         foreach (var (docName, fileId, state, startTs, endTs) in rows)
