@@ -140,7 +140,7 @@ namespace Stubs
         {
             int now = Environment.TickCount;
             if (_inputUntil != 0 && now - _inputUntil < 0)
-                StandInSetInput((uint)now, now - _inputStart < 300);
+                StandInSetInput((uint)now, now - _inputStart < 800);
             else if (_inputUntil != 0)
             {
                 StandInSetInput((uint)_inputUntil, false);
