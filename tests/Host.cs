@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -50,15 +51,52 @@ static class Host
 
     public static CoreWebView2 Pane(SolidWorksApp app) => WebViewIn(app.TaskPaneHost).CoreWebView2;
 
-    /// <summary>Posts a message as the page would, and waits for the first new script that calls the handler with the action.</summary>
-    public static string Ask(CoreWebView2 view, string message, string answer)
+    /// <summary>Posts a message as the page would, and waits for the first new script that holds the text.</summary>
+    public static string Ask(CoreWebView2 view, string message, string scriptHolds)
     {
         int before = view.Scripts.Length;
         view.PostMessageFromPage(message);
         string found = null;
-        Assert.True(PumpUntil(() => (found = view.Scripts.Skip(before).FirstOrDefault(s => s.Contains("handle('" + answer + "'"))) != null), "no " + answer + " after " + message);
+        Assert.True(PumpUntil(() => (found = view.Scripts.Skip(before).FirstOrDefault(s => s.Contains(scriptHolds))) != null), "no " + scriptHolds + " after " + message);
         return found;
     }
+
+    /// <summary>Posts a message as the page would, and returns the window it opened.</summary>
+    public static Form Opens(CoreWebView2 view, string message, string title)
+    {
+        var before = Application.OpenForms.Cast<Form>().ToList();
+        view.PostMessageFromPage(message);
+        Form form = null;
+        Assert.True(PumpUntil(() => (form = Application.OpenForms.Cast<Form>().FirstOrDefault(f => !before.Contains(f) && f.Text == title)) != null), "no " + title + " window");
+        Assert.True(PumpUntil(() => WebViewIn(form).CoreWebView2 != null));
+        return form;
+    }
+
+    /// <summary>Runs the start with its own HOME, feeding it the commands, and returns what it printed.</summary>
+    public static string RunStart(string home, string commands)
+    {
+        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlnoNorStart.exe") + "\"")
+        {
+            UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+        };
+        start.EnvironmentVariables["HOME"] = home;
+        using (var p = Process.Start(start))
+        {
+            p.StandardInput.Write(commands);
+            p.StandardInput.Close();
+            string output = p.StandardOutput.ReadToEnd();
+            Assert.True(p.WaitForExit(30000));
+            return output;
+        }
+    }
+
+    public static long LocalTs(int daysAgo, double hour) => new DateTimeOffset(DateTime.Today.AddDays(-daysAgo).AddHours(hour)).ToUnixTimeSeconds();
+
+    public static string Day(int daysAgo) => DateTime.Today.AddDays(-daysAgo).ToString("yyyy-MM-dd");
+
+    /// <summary>The id of the project with this name, from the pane's project list.</summary>
+    public static int ProjectId(CoreWebView2 view, string name) =>
+        int.Parse(System.Text.RegularExpressions.Regex.Match(Ask(view, "getProjects|{}", "'projectList'"), "\"id\":(\\d+),\"name\":\"" + name + "\"").Groups[1].Value);
 
     public static List<(string state, long start, long end, string doc, int session)> Segments(string fileId)
     {
@@ -78,6 +116,7 @@ static class Host
     /// <summary>Writes a closed segment, as the tracker would have.</summary>
     public static void AddSegment(string doc, string fileId, string state, long start, long end, int session = 900)
     {
+        new SessionTracker(); // creates the data folder and tables when they are not there yet
         using (var conn = new SQLiteConnection("Data Source=" + DbPath + ";Version=3;"))
         {
             conn.Open();

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using Stubs;
@@ -190,7 +189,7 @@ public class TrackingTests
             int before = pane.Scripts.Length;
             app.TaskPaneHost.Controls[0].Visible = false;
             app.Callback(button);
-            Assert.True(Host.PumpUntil(() => pane.Scripts.Skip(before).Any(s => s.Contains("handle('updateAll'"))), button);
+            Assert.True(Host.PumpUntil(() => pane.Scripts.Skip(before).Any(s => s.Contains("'updateAll'"))), button);
             Assert.True(app.TaskPaneHost.Controls[0].Visible);
         }
         app.UnloadAddin();
@@ -221,19 +220,8 @@ public class TrackingTests
         string data = Path.Combine(home, ".local", "share", "AlnoNor_SW");
         Directory.CreateDirectory(data);
         File.WriteAllText(Path.Combine(data, "settings.json"), "{\"trial_started_at_utc\":\"" + (Host.Now() - 15 * 86400) + "\"}");
-        var start = new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AlnoNorStart.exe") + "\"")
-        {
-            UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
-        };
-        start.EnvironmentVariables["HOME"] = home;
-        using (var p = Process.Start(start))
-        {
-            p.StandardInput.Write("open /jobs/gate.sldprt\nwait 3.5\ncmd 89\nwait 1.5\nmodify\nwait 1.5\nclose\nquit\n");
-            p.StandardInput.Close();
-            string output = p.StandardOutput.ReadToEnd();
-            Assert.True(p.WaitForExit(30000));
-            Assert.Contains("\"trialExpired\":true", output);
-        }
+        string output = Host.RunStart(home, "open /jobs/gate.sldprt\nwait 3.5\ncmd 89\nwait 1.5\nmodify\nwait 1.5\nclose\nquit\n");
+        Assert.Contains("\"trialExpired\":true", output);
         string log = File.ReadAllText(Path.Combine(data, "sw_events.log"));
         Assert.Contains("FILE_CLOSE | gate.sldprt", log);
         Assert.DoesNotContain("ACTIVE_START", log);
