@@ -173,6 +173,7 @@ public class TrackingTests
         Assert.True(Host.PumpUntil(() => LogCount("IDLE | sketch_input.sldprt") == 1, 4));
         app.Input(3.8);
         Assert.True(Host.PumpUntil(() => LogCount("ACTIVE_START | os_input_resume | sketch_input.sldprt") == 1, 6));
+        HtmlBuilder.Tracker.SetIdleThreshold(300);
         Host.Pump(1.2);
         app.Close();
         Assert.Equal(new[] { "ACTIVE", "IDLE", "ACTIVE" }, Host.Segments("/jobs/sketch_input.sldprt").Select(r => r.state));
