@@ -13,6 +13,7 @@ using Stubs;
 static class Program
 {
     static SolidWorksApp app;
+    static readonly string[] Commands = { "open", "new", "switch", "close", "cmd", "modify", "sketch", "saveas", "input", "button", "page", "window" };
 
     [STAThread]
     static void Main()
@@ -51,6 +52,7 @@ static class Program
 
     static void Run(string cmd, string arg)
     {
+        if (Array.IndexOf(Commands, cmd) < 0) throw new ArgumentException("unknown command");
         if (cmd != "close" && cmd != "modify" && arg == "") throw new ArgumentException("missing argument");
         switch (cmd)
         {
@@ -70,7 +72,6 @@ static class Program
                     ?? throw new InvalidOperationException("no report window open");
                 WebViewIn(form).CoreWebView2.PostMessageFromPage(arg);
                 break;
-            default: throw new ArgumentException("unknown command");
         }
     }
 
