@@ -24,9 +24,9 @@ public class DashboardTests
         Assert.Contains(Q("{'projects':'dash_today.sldprt','file_id':'/jobs/dash_today.sldprt','project_name':'',"), all);
         Assert.Matches(Q("'projects':'dash_today.sldprt'[^}]*'activeTime':'5m','idleTime':'2m','totalTime':'7m','isActive':false"), all);
         Assert.Matches(Q("'projects':'dash_live.sldprt'[^}]*'activeTime':'2m'[^}]*'isActive':true"), all);
-        Assert.True(Host.PumpUntil(() => pane.Scripts.Skip(before).Any(s => s.Contains("'updateInfo'"))));
-        var order = pane.Scripts.Skip(before).Select(s => s.Contains("'updateAll'") ? 1 : s.Contains("'trialStatus'") ? 2 : 0).Where(k => k > 0).Take(2);
-        Assert.Equal(new[] { 1, 2 }, order);
+        int Index(string action) => Array.FindIndex(pane.Scripts, before, s => s.Contains("'" + action + "'"));
+        Assert.True(Host.PumpUntil(() => Index("trialStatus") >= 0 && Index("updateInfo") >= 0));
+        Assert.True(Index("updateAll") < Index("trialStatus") && Index("updateAll") < Index("updateInfo"));
         app.UnloadAddin();
     }
 
