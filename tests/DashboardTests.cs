@@ -67,6 +67,7 @@ public class DashboardTests
         Assert.Contains("currentDocKey = null", Host.Ask(pane, "refresh", "docs-body"));
         pane.PostMessageFromPage("backdashboard");
         Assert.EndsWith("alnonor_dashboard.html", view.Source.AbsolutePath);
+        Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ui", "alnonor_dashboard.html")));
         app.UnloadAddin();
     }
 

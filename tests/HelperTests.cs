@@ -41,4 +41,17 @@ public class HelperTests
         }
         finally { HtmlBuilder.SetTracker(null); }
     }
+
+    [Fact]
+    public void RawDataPageSplitsSessionsOnlyOnActiveGapsOverFiveMinutes()
+    {
+        long t = Host.Now() - 5000;
+        Host.AddSegment("gap_doc.sldprt", "/jobs/gap_doc.sldprt", "ACTIVE", t, t + 100);
+        Host.AddSegment("gap_doc.sldprt", "/jobs/gap_doc.sldprt", "ACTIVE", t + 400, t + 500);
+        Host.AddSegment("gap_doc.sldprt", "/jobs/gap_doc.sldprt", "ACTIVE", t + 801, t + 900);
+        string html = HtmlBuilder.Build();
+        Assert.Contains("<td>gap_doc.sldprt</td><td class='font-mono'>00:04:59</td><td class='font-mono'>00:00:00</td><td>2</td>", html);
+        Assert.Contains("data-session='/jobs/gap_doc.sldprt|gap_doc.sldprt|1'", html);
+        Assert.DoesNotContain("gap_doc.sldprt|2'", html);
+    }
 }

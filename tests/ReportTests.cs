@@ -24,6 +24,7 @@ public class ReportTests
 
         var form = Host.Opens(pane, Q("exportPDF|{'projects':[{'file_id':'/jobs/rep_file.sldprt','doc_name':'rep_file.sldprt'}]}"), "File Time Report");
         var view = Host.WebViewIn(form).CoreWebView2;
+        Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ui", "alnonor_report.html")));
         string report = Host.Ask(view, "reportReady", "'loadReport'");
         Assert.Contains(Q("'cadTotal':'1h 15m'"), report);
         Assert.Contains(Q("'rows':[{'project':'rep_file.sldprt','date':'" + Date(1) + "','active':'45m','total':'45m'},{'project':'rep_file.sldprt','date':'" + Date(2) + "','active':'30m','total':'30m'}]"), report);
@@ -89,6 +90,7 @@ public class ReportTests
         Host.Ask(pane, Q("assignProject|{'file_id':'/jobs/mgr_assigned.sldprt','project_id':0,'project_name':'MgrProj'}"), "'assignResult'");
         var form = Host.Opens(pane, "openManagerReportModal|{}", "AlnoNor Manager Report");
         var view = Host.WebViewIn(form).CoreWebView2;
+        Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ui", "alnonor_manager_report.html")));
         string week = Host.Ask(view, "exportManagerReport|{\"mode\":\"weekly\",\"weekOffset\":0}", "'loadManagerReport'");
         Assert.Matches(Q("'worklog':\\[.*'date':'" + Date(0) + "'.*\\{'doc_name':'mgr_file.sldprt','file_id':'/jobs/mgr_file.sldprt','active':'10m'"), week);
         Assert.Contains(Q("{'doc_name':'mgr_assigned.sldprt','file_id':'/jobs/mgr_assigned.sldprt','active':'8m','active_seconds':500,"), week);
