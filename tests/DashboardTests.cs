@@ -7,7 +7,6 @@ using Xunit;
 /// <summary>The dashboard jobs, through DashboardPane as the page would post to it.</summary>
 public class DashboardTests
 {
-    static string Q(string json) => json.Replace("'", "\"");
 
     [Fact]
     public void DashboardReadyAnswersTodaysTimesWithTheLiveSegmentThenTrialAndUpdateStatus()
@@ -21,9 +20,9 @@ public class DashboardTests
         int before = pane.Scripts.Length;
         string all = Host.Ask(pane, "dashboardReady|{}", "'updateAll'");
         Assert.Matches("\"stats\":\\{\"activeTime\":\"[^\"]+\",\"idleTime\":\"[^\"]+\",\"totalTime\":\"[^\"]+\"\\}", all);
-        Assert.Contains(Q("{'projects':'dash_today.sldprt','file_id':'/jobs/dash_today.sldprt','project_name':'',"), all);
-        Assert.Matches(Q("'projects':'dash_today.sldprt'[^}]*'activeTime':'5m','idleTime':'2m','totalTime':'7m','isActive':false"), all);
-        Assert.Matches(Q("'projects':'dash_live.sldprt'[^}]*'activeTime':'2m'[^}]*'isActive':true"), all);
+        Assert.Contains(Host.Q("{'projects':'dash_today.sldprt','file_id':'/jobs/dash_today.sldprt','project_name':'',"), all);
+        Assert.Matches(Host.Q("'projects':'dash_today.sldprt'[^}]*'activeTime':'5m','idleTime':'2m','totalTime':'7m','isActive':false"), all);
+        Assert.Matches(Host.Q("'projects':'dash_live.sldprt'[^}]*'activeTime':'2m'[^}]*'isActive':true"), all);
         int Index(string action) => Array.FindIndex(pane.Scripts, before, s => s.Contains("'" + action + "'"));
         Assert.True(Host.PumpUntil(() => Index("trialStatus") >= 0 && Index("updateInfo") >= 0));
         Assert.True(Index("updateAll") < Index("trialStatus") && Index("updateAll") < Index("updateInfo"));
@@ -37,14 +36,14 @@ public class DashboardTests
         Host.AddSegment("dash_hist_hidden.sldprt", "/jobs/dash_hist_hidden.sldprt", "ACTIVE", Host.LocalTs(3, 11), Host.LocalTs(3, 11) + 600);
         var app = Host.Start(false);
         var pane = Host.Pane(app);
-        Host.Ask(pane, Q("hideProject|{'doc_name':'dash_hist_hidden.sldprt','file_id':'/jobs/dash_hist_hidden.sldprt'}"), "'updateHistory'");
-        string range = Host.Ask(pane, Q("openHistory|{'from':'" + Host.Day(3) + "','to':'" + Host.Day(3) + "'}"), "'updateHistory'");
-        Assert.Contains(Q("{'project':'dash_hist.sldprt','file_id':'/jobs/dash_hist.sldprt','project_name':'','activeTime':'20m','idleTime':'0m','totalTime':'20m'}"), range);
+        Host.Ask(pane, Host.Q("hideProject|{'doc_name':'dash_hist_hidden.sldprt','file_id':'/jobs/dash_hist_hidden.sldprt'}"), "'updateHistory'");
+        string range = Host.Ask(pane, Host.Q("openHistory|{'from':'" + Host.Day(3) + "','to':'" + Host.Day(3) + "'}"), "'updateHistory'");
+        Assert.Contains(Host.Q("{'project':'dash_hist.sldprt','file_id':'/jobs/dash_hist.sldprt','project_name':'','activeTime':'20m','idleTime':'0m','totalTime':'20m'}"), range);
         Assert.DoesNotContain("dash_hist_hidden", range);
-        string outside = Host.Ask(pane, Q("openHistory|{'from':'" + Host.Day(5) + "','to':'" + Host.Day(4) + "'}"), "'updateHistory'");
+        string outside = Host.Ask(pane, Host.Q("openHistory|{'from':'" + Host.Day(5) + "','to':'" + Host.Day(4) + "'}"), "'updateHistory'");
         Assert.DoesNotContain("dash_hist", outside);
-        string days = Host.Ask(pane, Q("openBrowseHistory|{'days':7}"), "'updateBrowseHistory'");
-        Assert.Matches(Q("'dateKey':'" + Host.Day(3) + "'[^\\]]*\\{'project':'dash_hist.sldprt','timeRange':'10:00 - 10:20','activeTime':'20m','idleTime':'0m','totalTime':'20m'\\}"), days);
+        string days = Host.Ask(pane, Host.Q("openBrowseHistory|{'days':7}"), "'updateBrowseHistory'");
+        Assert.Matches(Host.Q("'dateKey':'" + Host.Day(3) + "'[^\\]]*\\{'project':'dash_hist.sldprt','timeRange':'10:00 - 10:20','activeTime':'20m','idleTime':'0m','totalTime':'20m'\\}"), days);
         Assert.DoesNotContain("dash_hist_hidden", days);
         app.UnloadAddin();
     }
@@ -98,7 +97,7 @@ public class DashboardTests
         var app = Host.Start(false);
         var pane = Host.Pane(app);
         Assert.Contains("dash_hide.sldprt", Host.Ask(pane, "dashboardReady|{}", "'updateAll'"));
-        string hide = Q("{'doc_name':'dash_hide.sldprt','file_id':'/jobs/dash_hide.sldprt'}");
+        string hide = Host.Q("{'doc_name':'dash_hide.sldprt','file_id':'/jobs/dash_hide.sldprt'}");
         Assert.DoesNotContain("dash_hide.sldprt", Host.Ask(pane, "hideProject|" + hide, "'updateAll'"));
         Assert.Contains(hide, Host.Ask(pane, "getHiddenProjects|{}", "'updateHiddenProjects'"));
         Assert.DoesNotContain("dash_hide.sldprt", Host.Ask(pane, "restoreProject|" + hide, "'updateHiddenProjects'"));
@@ -152,14 +151,14 @@ public class DashboardTests
         Host.AddSegment("proj_b.sldprt", "/jobs/proj_b.sldprt", "ACTIVE", Host.Now() - 500, Host.Now() - 440);
         var app = Host.Start(false);
         var pane = Host.Pane(app);
-        Host.Ask(pane, Q("assignProject|{'file_id':'/jobs/proj_a.sldprt','project_id':0,'project_name':'Gearbox'}"), "'assignResult'");
-        Host.Ask(pane, Q("assignProject|{'file_id':'/jobs/proj_b.sldprt','project_id':0,'project_name':'GEARBOX'}"), "'assignResult'");
+        Host.Ask(pane, Host.Q("assignProject|{'file_id':'/jobs/proj_a.sldprt','project_id':0,'project_name':'Gearbox'}"), "'assignResult'");
+        Host.Ask(pane, Host.Q("assignProject|{'file_id':'/jobs/proj_b.sldprt','project_id':0,'project_name':'GEARBOX'}"), "'assignResult'");
         string list = Host.Ask(pane, "getProjects|{}", "'projectList'");
         Assert.Single(Regex.Matches(list, "\"name\":\"gearbox\"", RegexOptions.IgnoreCase).Cast<Match>());
         string view = Host.Ask(pane, "openProjectsView|{}", "'updateProjectsView'");
-        Assert.Matches(Q("'project_name':'Gearbox','fileCount':2,'activeTime':'6m','idleTime':'0m','totalTime':'6m','files':\\[\\{'doc_name':'proj_a.sldprt'"), view);
-        Host.Ask(pane, Q("assignProject|{'file_id':'/jobs/proj_b.sldprt','project_id':-1}"), "'assignResult'");
-        Assert.Contains(Q("'project_name':'Gearbox','fileCount':1,'activeTime':'5m'"), Host.Ask(pane, "openProjectsView|{}", "'updateProjectsView'"));
+        Assert.Matches(Host.Q("'project_name':'Gearbox','fileCount':2,'activeTime':'6m','idleTime':'0m','totalTime':'6m','files':\\[\\{'doc_name':'proj_a.sldprt'"), view);
+        Host.Ask(pane, Host.Q("assignProject|{'file_id':'/jobs/proj_b.sldprt','project_id':-1}"), "'assignResult'");
+        Assert.Contains(Host.Q("'project_name':'Gearbox','fileCount':1,'activeTime':'5m'"), Host.Ask(pane, "openProjectsView|{}", "'updateProjectsView'"));
         app.UnloadAddin();
     }
 
@@ -168,8 +167,8 @@ public class DashboardTests
     {
         var app = Host.Start(false);
         var pane = Host.Pane(app);
-        Host.Ask(pane, Q("assignProject|{'file_id':'/jobs/rn_one.sldprt','project_id':0,'project_name':'Rn One'}"), "'assignResult'");
-        Host.Ask(pane, Q("assignProject|{'file_id':'/jobs/rn_two.sldprt','project_id':0,'project_name':'Rn Two'}"), "'assignResult'");
+        Host.Ask(pane, Host.Q("assignProject|{'file_id':'/jobs/rn_one.sldprt','project_id':0,'project_name':'Rn One'}"), "'assignResult'");
+        Host.Ask(pane, Host.Q("assignProject|{'file_id':'/jobs/rn_two.sldprt','project_id':0,'project_name':'Rn Two'}"), "'assignResult'");
         int one = Host.ProjectId(pane, "Rn One"), two = Host.ProjectId(pane, "Rn Two");
         string Rename(int id, string name) => Host.Ask(pane, "renameProject|{\"project_id\":" + id + ",\"new_name\":\"" + name + "\"}", "'renameResult'");
         Assert.Contains("Name cannot be empty.", Rename(one, "  "));

@@ -90,6 +90,9 @@ static class Host
         }
     }
 
+    /// <summary>JSON written with single quotes, for readable test payloads.</summary>
+    public static string Q(string json) => json.Replace("'", "\"");
+
     public static long LocalTs(int daysAgo, double hour) => new DateTimeOffset(DateTime.Today.AddDays(-daysAgo).AddHours(hour)).ToUnixTimeSeconds();
 
     public static string Day(int daysAgo) => DateTime.Today.AddDays(-daysAgo).ToString("yyyy-MM-dd");

@@ -7,7 +7,6 @@ using Xunit;
 /// <summary>The report windows' jobs, each opened by DashboardPane from the dashboard's message.</summary>
 public class ReportTests
 {
-    static string Q(string json) => json.Replace("'", "\"");
     static string Date(int daysAgo) => DateTime.Today.AddDays(-daysAgo).ToString("dd MMM yyyy");
 
     [Fact]
@@ -20,20 +19,20 @@ public class ReportTests
         var app = Host.Start(false);
         var pane = Host.Pane(app);
         Assert.Contains("No projects selected for export.", Host.Ask(pane, "exportPDF|{\"projects\":[]}", "'exportResult'"));
-        Assert.Contains("No data found for selected projects.", Host.Ask(pane, Q("exportPDF|{'projects':[{'file_id':'/jobs/rep_idle.sldprt','doc_name':'rep_idle.sldprt'}]}"), "'exportResult'"));
+        Assert.Contains("No data found for selected projects.", Host.Ask(pane, Host.Q("exportPDF|{'projects':[{'file_id':'/jobs/rep_idle.sldprt','doc_name':'rep_idle.sldprt'}]}"), "'exportResult'"));
 
-        var form = Host.Opens(pane, Q("exportPDF|{'projects':[{'file_id':'/jobs/rep_file.sldprt','doc_name':'rep_file.sldprt'}]}"), "File Time Report");
+        var form = Host.Opens(pane, Host.Q("exportPDF|{'projects':[{'file_id':'/jobs/rep_file.sldprt','doc_name':'rep_file.sldprt'}]}"), "File Time Report");
         var view = Host.WebViewIn(form).CoreWebView2;
         Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ui", "alnonor_report.html")));
         string report = Host.Ask(view, "reportReady", "'loadReport'");
-        Assert.Contains(Q("'cadTotal':'1h 15m'"), report);
-        Assert.Contains(Q("'rows':[{'project':'rep_file.sldprt','date':'" + Date(1) + "','active':'45m','total':'45m'},{'project':'rep_file.sldprt','date':'" + Date(2) + "','active':'30m','total':'30m'}]"), report);
+        Assert.Contains(Host.Q("'cadTotal':'1h 15m'"), report);
+        Assert.Contains(Host.Q("'rows':[{'project':'rep_file.sldprt','date':'" + Date(1) + "','active':'45m','total':'45m'},{'project':'rep_file.sldprt','date':'" + Date(2) + "','active':'30m','total':'30m'}]"), report);
         int scripts = view.Scripts.Length;
         view.PostMessageFromPage("reportReady");
         Host.Pump(0.3);
         Assert.Equal(scripts, view.Scripts.Length);
 
-        view.PostMessageFromPage(Q("openInBrowser|{'clientName':'Acme Ltd','projectName':'Test Rig','manualEntries':[{'description':'Site visit','minutes':50}]}"));
+        view.PostMessageFromPage(Host.Q("openInBrowser|{'clientName':'Acme Ltd','projectName':'Test Rig','manualEntries':[{'description':'Site visit','minutes':50}]}"));
         string html = File.ReadAllText(Path.Combine(Host.ReportsDir, "AlnoNor_Report_LATEST.html"));
         Assert.Contains("Client:</span> Acme Ltd", html);
         Assert.Contains("Project:</span> Test Rig", html);
@@ -51,11 +50,11 @@ public class ReportTests
         Host.AddSegment("rep_proj.sldprt", "/jobs/rep_proj.sldprt", "ACTIVE", Host.LocalTs(1, 14), Host.LocalTs(1, 14) + 1200);
         var app = Host.Start(false);
         var pane = Host.Pane(app);
-        Host.Ask(pane, Q("assignProject|{'file_id':'/jobs/rep_proj.sldprt','project_id':0,'project_name':'RepProj'}"), "'assignResult'");
+        Host.Ask(pane, Host.Q("assignProject|{'file_id':'/jobs/rep_proj.sldprt','project_id':0,'project_name':'RepProj'}"), "'assignResult'");
         var form = Host.Opens(pane, "exportProjectPDF|{\"project_id\":" + Host.ProjectId(pane, "RepProj") + "}", "Project Time Report");
         string report = Host.Ask(Host.WebViewIn(form).CoreWebView2, "reportReady", "'loadReport'");
-        Assert.Contains(Q("{'title':'Project Time Report',"), report);
-        Assert.Contains(Q("'rows':[{'project':'rep_proj.sldprt','date':'" + Date(1) + "','active':'20m','total':'20m'}]"), report);
+        Assert.Contains(Host.Q("{'title':'Project Time Report',"), report);
+        Assert.Contains(Host.Q("'rows':[{'project':'rep_proj.sldprt','date':'" + Date(1) + "','active':'20m','total':'20m'}]"), report);
         form.Close();
         app.UnloadAddin();
     }
@@ -69,8 +68,8 @@ public class ReportTests
         Host.AddSegment("sum_c.sldprt", "/jobs/sum_c.sldprt", "ACTIVE", Host.LocalTs(7, 11), Host.LocalTs(7, 12));
         var app = Host.Start(false);
         var pane = Host.Pane(app);
-        Host.Ask(pane, Q("assignProject|{'file_id':'/jobs/sum_a.sldprt','project_id':0,'project_name':'SumProj'}"), "'assignResult'");
-        var form = Host.Opens(pane, Q("exportProjectSummaryPdf|{'from':'" + Host.Day(6) + "','to':'" + Host.Day(6) + "'}"), "Project Summary Report");
+        Host.Ask(pane, Host.Q("assignProject|{'file_id':'/jobs/sum_a.sldprt','project_id':0,'project_name':'SumProj'}"), "'assignResult'");
+        var form = Host.Opens(pane, Host.Q("exportProjectSummaryPdf|{'from':'" + Host.Day(6) + "','to':'" + Host.Day(6) + "'}"), "Project Summary Report");
         string html = Host.WebViewIn(form).CoreWebView2.Html;
         Assert.Contains("Date Range: " + Date(6) + " – " + Date(6), html);
         Assert.Contains("<tr><td>SumProj</td><td class=\"right\">1</td><td class=\"right\">30m</td><td class=\"right\">15m</td><td class=\"right\">45m</td></tr>", html);
@@ -87,16 +86,16 @@ public class ReportTests
         Host.AddSegment("mgr_assigned.sldprt", "/jobs/mgr_assigned.sldprt", "ACTIVE", Host.Now() - 2500, Host.Now() - 2000);
         var app = Host.Start(false);
         var pane = Host.Pane(app);
-        Host.Ask(pane, Q("assignProject|{'file_id':'/jobs/mgr_assigned.sldprt','project_id':0,'project_name':'MgrProj'}"), "'assignResult'");
+        Host.Ask(pane, Host.Q("assignProject|{'file_id':'/jobs/mgr_assigned.sldprt','project_id':0,'project_name':'MgrProj'}"), "'assignResult'");
         var form = Host.Opens(pane, "openManagerReportModal|{}", "AlnoNor Manager Report");
         var view = Host.WebViewIn(form).CoreWebView2;
         Assert.True(File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ui", "alnonor_manager_report.html")));
         string week = Host.Ask(view, "exportManagerReport|{\"mode\":\"weekly\",\"weekOffset\":0}", "'loadManagerReport'");
-        Assert.Matches(Q("'worklog':\\[.*'date':'" + Date(0) + "'.*\\{'doc_name':'mgr_file.sldprt','file_id':'/jobs/mgr_file.sldprt','active':'10m'"), week);
-        Assert.Contains(Q("{'doc_name':'mgr_assigned.sldprt','file_id':'/jobs/mgr_assigned.sldprt','active':'8m','active_seconds':500,"), week);
-        Assert.Matches(Q("'project_summaries':\\[[^\\]]*'project_name':'MgrProj'[^\\]]*'project_name':'Unassigned'[^\\]]*\\]"), week);
-        Assert.Contains(Q("'message':'No activity recorded for the selected period.'"), Host.Ask(view, "exportManagerReport|{\"mode\":\"monthly\",\"year\":2001,\"month\":1}", "'reportError'"));
-        Assert.Contains(Q("'message':'Report generation failed: "), Host.Ask(view, "exportManagerReport|{\"mode\":\"monthly\",\"year\":2026,\"month\":13}", "'reportError'"));
+        Assert.Matches(Host.Q("'worklog':\\[.*'date':'" + Date(0) + "'.*\\{'doc_name':'mgr_file.sldprt','file_id':'/jobs/mgr_file.sldprt','active':'10m'"), week);
+        Assert.Contains(Host.Q("{'doc_name':'mgr_assigned.sldprt','file_id':'/jobs/mgr_assigned.sldprt','active':'8m','active_seconds':500,"), week);
+        Assert.Matches(Host.Q("'project_summaries':\\[[^\\]]*'project_name':'MgrProj'[^\\]]*'project_name':'Unassigned'[^\\]]*\\]"), week);
+        Assert.Contains(Host.Q("'message':'No activity recorded for the selected period.'"), Host.Ask(view, "exportManagerReport|{\"mode\":\"monthly\",\"year\":2001,\"month\":1}", "'reportError'"));
+        Assert.Contains(Host.Q("'message':'Report generation failed: "), Host.Ask(view, "exportManagerReport|{\"mode\":\"monthly\",\"year\":2026,\"month\":13}", "'reportError'"));
         view.PostMessageFromPage("openManagerReportInBrowser|{\"designer\":\"Dana Smith\"}");
         string html = File.ReadAllText(Path.Combine(Host.ReportsDir, "AlnoNor_ManagerReport_LATEST.html"));
         Assert.Contains("<strong>Designer:</strong> Dana Smith<br>", html);
