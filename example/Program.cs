@@ -24,6 +24,9 @@ static class Program
         app.LoadAddin(new AlnoNorAddin(), 1);
         app.MainWindow.Shown += (s, e) => new Thread(ReadCommands) { IsBackground = true }.Start();
         Application.Run(app.MainWindow);
+        // The host's process ends here, as SolidWorks's does, without waiting for the add-in's
+        // server calls still in flight on the thread pool.
+        Environment.Exit(0);
     }
 
     static void ReadCommands()

@@ -84,9 +84,11 @@ static class Host
         {
             p.StandardInput.Write(commands);
             p.StandardInput.Close();
-            string output = p.StandardOutput.ReadToEnd();
-            Assert.True(p.WaitForExit(30000));
-            return output;
+            var output = p.StandardOutput.ReadToEndAsync();
+            bool ended = p.WaitForExit(30000);
+            if (!ended) p.Kill();
+            Assert.True(ended, "the start did not end within 30 s");
+            return output.Result;
         }
     }
 

@@ -229,4 +229,13 @@ public class TrackingTests
         Assert.DoesNotContain("MODEL_CHANGE", log);
         Directory.Delete(home, true);
     }
+
+    [Fact]
+    public void TheStartEndsOnQuitWithADocumentLeftOpenAfterClosingAnother()
+    {
+        string home = Path.Combine(Path.GetTempPath(), "alnonor-quit-" + Guid.NewGuid().ToString("N"));
+        Host.RunStart(home, "open /w/Pump/Impeller.SLDPRT\nopen /w/Pump/Pump.sldasm\nwait 2\nclose\nquit\n");
+        Assert.Contains("ADDIN_UNLOADED", File.ReadAllText(Path.Combine(home, ".local", "share", "AlnoNor_SW", "sw_events.log")));
+        Directory.Delete(home, true);
+    }
 }
