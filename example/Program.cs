@@ -5,6 +5,7 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.WinForms;
@@ -25,9 +26,12 @@ static class Program
         app.MainWindow.Shown += (s, e) => new Thread(ReadCommands) { IsBackground = true }.Start();
         Application.Run(app.MainWindow);
         // The host's process ends here, as SolidWorks's does, without waiting for the add-in's
-        // server calls still in flight on the thread pool.
-        Environment.Exit(0);
+        // server calls still in flight: Mono's own shutdown (Environment.Exit too) can wait on them forever.
+        _exit(0);
     }
+
+    [DllImport("libc")]
+    static extern void _exit(int status);
 
     static void ReadCommands()
     {
