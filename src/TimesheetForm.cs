@@ -164,8 +164,8 @@ public class TimesheetForm : Form
         try 
         {
             string json = BuildReportJson(data);
-            // The JSON is passed inside a single-quoted JavaScript string, so backslashes and
-            // single quotes are escaped a second time on top of EscJson.
+            // The JSON is passed inside a single-quoted JavaScript string, so backslashes are
+            // escaped a second time on top of EscJson, and single quotes once.
             await webView.CoreWebView2.ExecuteScriptAsync("window.fusionJavaScriptHandler.handle('loadManagerReport', '" + json.Replace("\\", "\\\\").Replace("'", "\\'") + "');");
         }
         catch 
@@ -718,10 +718,10 @@ public class TimesheetForm : Form
     /// </summary>
     private static string ExtractString(string json, string key) { var m = Regex.Match(json, "\"" + key + "\"\\s*:\\s*\"([^\"]*)\""); return m.Success ? m.Groups[1].Value : null; }
     /// <summary>
-    /// Also escapes single quotes and line breaks, besides the JSON-required backslash and double
-    /// quote. Null becomes an empty string.
+    /// Also escapes line breaks, besides the JSON-required backslash and double quote. Null becomes
+    /// an empty string.
     /// </summary>
-    private static string EscJson(string s) => (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("'", "\\'").Replace("\n", "\\n").Replace("\r", "\\r");
+    private static string EscJson(string s) => (s ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("\n", "\\n").Replace("\r", "\\r");
     /// <summary>
     /// Encodes &amp;, &lt;, &gt; and " for text placed in HTML; null becomes empty.
     /// </summary>
