@@ -592,8 +592,10 @@ public class DashboardPane : UserControl
                     var fidMatch = Regex.Match(m.Value, "\"file_id\"\\s*:\\s*\"([^\"]*)\"");
                     var docNameMatch = Regex.Match(m.Value, "\"(?:doc_name|project|name)\"\\s*:\\s*\"([^\"]*)\"");
                     if (docNameMatch.Success) filterDocNames.Add(docNameMatch.Groups[1].Value);
+                    // The file_id arrives JSON-escaped, so doubled backslashes are collapsed to
+                    // match stored ids.
                     if (fidMatch.Success && !string.IsNullOrEmpty(fidMatch.Groups[1].Value))
-                        filterFileIds.Add(fidMatch.Groups[1].Value);
+                        filterFileIds.Add(fidMatch.Groups[1].Value.Replace("\\\\", "\\"));
                 }
                 // Bare strings are read only when no object fields matched, so object keys are not
                 // mistaken for doc names.
@@ -648,9 +650,8 @@ public class DashboardPane : UserControl
             DateTimeOffset nowOffset = DateTimeOffset.UtcNow;
             long now = nowOffset.ToUnixTimeSeconds();
             bool usesFileId = filterFileIds.Count > 0;
-            // Doubled backslashes from JSON are collapsed to match stored ids. The live-segment
-            // match below uses this same list.
-            filterFileIds = filterFileIds.Select(f => f.Replace("\\\\", "\\")).ToList();
+            // The file_ids come in as stored, already unescaped. The live-segment match below uses
+            // this same list.
             var filterValues = usesFileId ? filterFileIds.Cast<object>().ToList() : filterDocNames.Cast<object>().ToList();
             string filterCol = usesFileId ? "seg.file_id" : "seg.doc_name";
             string filterColS = usesFileId ? "s.file_id" : "s.doc_name";
@@ -2870,9 +2871,9 @@ public class DashboardPane : UserControl
     }
 
     /// <summary>
-    /// Rewrites hidden_projects rows whose file_id holds doubled backslashes into single ones. The
-    /// rows then match the single-backslash file_ids used in segments and by the hide and restore
-    /// handlers. Each rewritten row gets a new hidden_ts.
+    /// Rewrites hidden_projects rows whose file_id holds doubled backslashes, past a network share's
+    /// leading pair, into single ones. The rows then match the single-backslash file_ids used in
+    /// segments and by the hide and restore handlers. Each rewritten row gets a new hidden_ts.
     /// </summary>
     private void CleanupHiddenProjectsBackslashes()
     {
@@ -2893,9 +2894,11 @@ public class DashboardPane : UserControl
                         {
                             string doc = r.GetString(0);
                             string fid = r.GetString(1);
-                            if (fid.Contains("\\\\"))
+                            // A network-share id keeps its leading pair of backslashes.
+                            int keep = fid.StartsWith("\\\\") && !fid.StartsWith("\\\\\\\\") ? 2 : 0;
+                            if (fid.IndexOf("\\\\", keep) >= 0)
                             {
-                                string cleanFid = fid.Replace("\\\\", "\\");
+                                string cleanFid = fid.Substring(0, keep) + fid.Substring(keep).Replace("\\\\", "\\");
                                 backslashedEntries.Add((fid, cleanFid, doc));
                             }
                         }

@@ -94,14 +94,22 @@ public class DashboardTests
     public void HiddenFilesLeaveTodayAndAreListedUntilRestored()
     {
         Host.AddSegment("dash_hide.sldprt", "/jobs/dash_hide.sldprt", "ACTIVE", Host.Now() - 400, Host.Now() - 100);
+        Host.AddSegment("dash_share.sldprt", @"\\srv\share\dash_share.sldprt", "ACTIVE", Host.Now() - 400, Host.Now() - 100);
         var app = Host.Start(false);
         var pane = Host.Pane(app);
-        Assert.Contains("dash_hide.sldprt", Host.Ask(pane, "dashboardReady|{}", "'updateAll'"));
+        string today = Host.Ask(pane, "dashboardReady|{}", "'updateAll'");
+        Assert.Contains("dash_hide.sldprt", today);
+        Assert.Contains("dash_share.sldprt", today);
         string hide = Host.Q("{'doc_name':'dash_hide.sldprt','file_id':'/jobs/dash_hide.sldprt'}");
         Assert.DoesNotContain("dash_hide.sldprt", Host.Ask(pane, "hideProject|" + hide, "'updateAll'"));
         Assert.Contains(hide, Host.Ask(pane, "getHiddenProjects|{}", "'updateHiddenProjects'"));
         Assert.DoesNotContain("dash_hide.sldprt", Host.Ask(pane, "restoreProject|" + hide, "'updateHiddenProjects'"));
         Assert.Contains("dash_hide.sldprt", Host.Ask(pane, "refreshDashboard|{}", "'updateAll'"));
+        // A file on a network share stays hidden when the pane is opened again.
+        Assert.DoesNotContain("dash_share.sldprt", Host.Ask(pane, "hideProject|" + Host.Q(@"{'doc_name':'dash_share.sldprt','file_id':'\\\\srv\\share\\dash_share.sldprt'}"), "'updateAll'"));
+        app.UnloadAddin();
+        app = Host.Start(false);
+        Assert.DoesNotContain("dash_share.sldprt", Host.Ask(Host.Pane(app), "dashboardReady|{}", "'updateAll'"));
         app.UnloadAddin();
     }
 

@@ -48,13 +48,17 @@ public class ReportTests
     public void ProjectReportCoversTheProjectsFiles()
     {
         Host.AddSegment("rep_proj.sldprt", "/jobs/rep_proj.sldprt", "ACTIVE", Host.LocalTs(1, 14), Host.LocalTs(1, 14) + 1200);
+        Host.AddSegment("rep_o'neil.sldprt", @"\\srv\share\rep_o'neil.sldprt", "ACTIVE", Host.LocalTs(2, 14), Host.LocalTs(2, 14) + 600);
         var app = Host.Start(false);
         var pane = Host.Pane(app);
         Host.Ask(pane, Host.Q("assignProject|{'file_id':'/jobs/rep_proj.sldprt','project_id':0,'project_name':'RepProj'}"), "'assignResult'");
+        Host.Ask(pane, @"assignProject|{""file_id"":""\\\\srv\\share\\rep_o'neil.sldprt"",""project_id"":0,""project_name"":""RepProj""}", "'assignResult'");
         var form = Host.Opens(pane, "exportProjectPDF|{\"project_id\":" + Host.ProjectId(pane, "RepProj") + "}", "Project Time Report");
         string report = Host.Ask(Host.WebViewIn(form).CoreWebView2, "reportReady", "'loadReport'");
         Assert.Contains(Host.Q("{'title':'Project Time Report',"), report);
-        Assert.Contains(Host.Q("'rows':[{'project':'rep_proj.sldprt','date':'" + Date(1) + "','active':'20m','total':'20m'}]"), report);
+        Assert.Contains(Host.Q("'rows':[{'project':'rep_proj.sldprt','date':'" + Date(1) + "','active':'20m','total':'20m'},"), report);
+        // The network-share file is in, and its apostrophe is escaped once, for the script's literal.
+        Assert.Contains("{\"project\":\"rep_o\\'neil.sldprt\",\"date\":\"" + Date(2) + "\",\"active\":\"10m\",\"total\":\"10m\"}]", report);
         form.Close();
         app.UnloadAddin();
     }
@@ -84,6 +88,7 @@ public class ReportTests
     {
         Host.AddSegment("mgr_file.sldprt", "/jobs/mgr_file.sldprt", "ACTIVE", Host.Now() - 1500, Host.Now() - 900);
         Host.AddSegment("mgr_assigned.sldprt", "/jobs/mgr_assigned.sldprt", "ACTIVE", Host.Now() - 2500, Host.Now() - 2000);
+        Host.AddSegment("mgr_o'neil.sldprt", "/jobs/mgr_o'neil.sldprt", "ACTIVE", Host.Now() - 3000, Host.Now() - 2700);
         var app = Host.Start(false);
         var pane = Host.Pane(app);
         Host.Ask(pane, Host.Q("assignProject|{'file_id':'/jobs/mgr_assigned.sldprt','project_id':0,'project_name':'MgrProj'}"), "'assignResult'");
@@ -93,6 +98,7 @@ public class ReportTests
         string week = Host.Ask(view, "exportManagerReport|{\"mode\":\"weekly\",\"weekOffset\":0}", "'loadManagerReport'");
         Assert.Matches(Host.Q("'worklog':\\[.*'date':'" + Date(0) + "'.*\\{'doc_name':'mgr_file.sldprt','file_id':'/jobs/mgr_file.sldprt','active':'10m'"), week);
         Assert.Contains(Host.Q("{'doc_name':'mgr_assigned.sldprt','file_id':'/jobs/mgr_assigned.sldprt','active':'8m','active_seconds':500,"), week);
+        Assert.Contains("{\"doc_name\":\"mgr_o\\'neil.sldprt\",\"file_id\":\"/jobs/mgr_o\\'neil.sldprt\",\"active\":\"5m\"", week);
         Assert.Matches(Host.Q("'project_summaries':\\[[^\\]]*'project_name':'MgrProj'[^\\]]*'project_name':'Unassigned'[^\\]]*\\]"), week);
         Assert.Contains(Host.Q("'message':'No activity recorded for the selected period.'"), Host.Ask(view, "exportManagerReport|{\"mode\":\"monthly\",\"year\":2001,\"month\":1}", "'reportError'"));
         Assert.Contains(Host.Q("'message':'Report generation failed: "), Host.Ask(view, "exportManagerReport|{\"mode\":\"monthly\",\"year\":2026,\"month\":13}", "'reportError'"));
