@@ -117,6 +117,9 @@ public class SessionTracker
 
     private void RenameDocInDb(string oldDoc, string oldFileId, string newDoc, string newFileId)
     {
+        // With no file tracked there are no rows of it to move; an empty id would match every row
+        // that has none.
+        if (string.IsNullOrEmpty(oldFileId)) return;
         try
         {
             using (var conn = new SQLiteConnection("Data Source=" + DbPath + ";Version=3;"))

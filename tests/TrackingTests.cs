@@ -122,7 +122,10 @@ public class TrackingTests
     [Fact]
     public void SaveAsMovesTheUnsavedRowsToTheNewFileAndTheSessionGoesOn()
     {
-        var app = Host.Start();
+        Host.AddSegment("saveas_legacy.sldprt", "", "ACTIVE", Host.Now() - 900, Host.Now() - 600);
+        var app = Host.Start(false);
+        app.Open("/jobs/saveas_frame.sldprt");
+        Host.Pump(3.2);
         app.New("part");
         string title = app.IActiveDoc2.GetTitle();
         app.Command(89);
@@ -139,6 +142,12 @@ public class TrackingTests
         Assert.Equal(2, rows.Count);
         Assert.All(rows, r => Assert.Equal("SaveAs_Bracket.sldprt", r.doc));
         Assert.Equal(rows[0].session, rows[1].session);
+        // Save pressed on an unsaved document that is then closed: the saved one in front takes
+        // no rows that were not its own.
+        app.Command(2);
+        app.Close();
+        Assert.True(Host.PumpUntil(() => LogCount(" -> saveas_frame.sldprt") == 1, 3));
+        Assert.Equal("saveas_legacy.sldprt", Assert.Single(Host.Segments("")).doc);
         app.UnloadAddin();
     }
 
