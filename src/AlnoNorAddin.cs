@@ -187,6 +187,8 @@ public partial class AlnoNorAddin : ISwAddin {
             try { swEvents.OnIdleNotify -= idleDelegate; } catch {}
             swEvents = null;
         }
+        foreach (string key in new List<string>(_docSubs.Keys))
+            UnsubscribeDocEvents(key);
         Log("ADDIN_UNLOADED");
         swApp = null;
         return true;
