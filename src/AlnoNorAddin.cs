@@ -202,7 +202,7 @@ public partial class AlnoNorAddin : ISwAddin {
             string[] iconList = GetTaskPaneIconList();
             step = "CreateTaskpaneView3";
             if (iconList != null)
-                dashboardPane = swApp.CreateTaskpaneView3((object)iconList, "AlnoNor");
+                dashboardPane = swApp.CreateTaskpaneView3(iconList, "AlnoNor");
             if (dashboardPane == null)
             {
                 // Fall back to the plain taskpane when the icon version is unavailable.
@@ -321,7 +321,7 @@ public partial class AlnoNorAddin : ISwAddin {
 
         try
         {
-            ModelDoc2 doc = (ModelDoc2)swApp.IActiveDoc2;
+            ModelDoc2 doc = swApp.IActiveDoc2;
             bool inSketch = doc?.SketchManager?.ActiveSketch != null;
             string swDocId = GetActiveDocId();
             if (inSketch)
@@ -451,7 +451,7 @@ public partial class AlnoNorAddin : ISwAddin {
                 {
                     _lastSketchToggleTime = now;
                     bool wasInSketch = false;
-                    try { wasInSketch = ((ModelDoc2)swApp.IActiveDoc2)?.SketchManager?.ActiveSketch != null; }
+                    try { wasInSketch = swApp.IActiveDoc2?.SketchManager?.ActiveSketch != null; }
                     catch { }
                     if (wasInSketch)
                     {
@@ -526,11 +526,7 @@ public partial class AlnoNorAddin : ISwAddin {
                 if (resumeDocName != "(none)" && resumeDocName != "(error)")
                 {
                     bool inSketch = false;
-                    try
-                    {
-                        Sketch sk = ((ModelDoc2)swApp.IActiveDoc2)?.SketchManager?.ActiveSketch;
-                        inSketch = sk != null;
-                    }
+                    try { inSketch = swApp.IActiveDoc2?.SketchManager?.ActiveSketch != null; }
                     catch { }
                     if (inSketch)
                     {
@@ -561,7 +557,7 @@ public partial class AlnoNorAddin : ISwAddin {
         {
             try
             {
-                ModelDoc2 doc = (ModelDoc2)swApp.IActiveDoc2;
+                ModelDoc2 doc = swApp.IActiveDoc2;
                 if (doc != null)
                 {
                     string path = doc.GetPathName();
@@ -591,7 +587,7 @@ public partial class AlnoNorAddin : ISwAddin {
         // The tracker's segment document differs from the active one without a doc-change event. A
         // pending rename from a default-named document suppresses this, so a save-as is not
         // counted as a switch.
-        string prevFile = tracker.GetCurrentSegment().Item2;
+        string prevFile = tracker.GetCurrentSegment().doc;
         if (prevFile != null && docName != "(none)" && docName != "(error)" && prevFile != docName)
         {
             if (_pendingRenameFrom != null)
@@ -622,11 +618,11 @@ public partial class AlnoNorAddin : ISwAddin {
                         // Sketch resume fires only on a non-navigation command within 3 s, and
                         // more than 1 s after a doc switch, so switching alone never counts.
                         long sinceCommand = now - _lastCommandTime;
-                        bool justClosedSketch = sinceCommand < 3 && _lastCommandTime > 0;
-                        bool anotherActivity = _lastCommandId > 0;
+                        bool recentCommand = sinceCommand < 3 && _lastCommandTime > 0;
+                        bool commandSeen = _lastCommandId > 0;
                         bool notNavNoise = !NavNoiseCommands.Contains(_lastCommandId);
-                        bool recentDocSwitch = now - _lastDocSwitchTime > 1;
-                        if (justClosedSketch && anotherActivity && notNavNoise && recentDocSwitch)
+                        bool switchSettled = now - _lastDocSwitchTime > 1;
+                        if (recentCommand && commandSeen && notNavNoise && switchSettled)
                         {
                             Log("SKETCH_RESUME_TRIGGER | cmd=" + _lastCommandId + " | " + docName);
                             Log("ACTIVE_START | sketch_resume | cmd=" + _lastCommandId + " | " + docName);
@@ -650,11 +646,7 @@ public partial class AlnoNorAddin : ISwAddin {
         }
 
         bool stillInSketch = false;
-        try
-        {
-            Sketch sk = ((ModelDoc2)swApp.IActiveDoc2)?.SketchManager?.ActiveSketch;
-            stillInSketch = sk != null;
-        }
+        try { stillInSketch = swApp.IActiveDoc2?.SketchManager?.ActiveSketch != null; }
         catch { stillInSketch = false; }
 
         // Input-based resume is considered only when not in a session, while still inside a sketch
@@ -780,8 +772,7 @@ public partial class AlnoNorAddin : ISwAddin {
         _lastInputChangeTimeMs = 0;
         _lastObservedInputTick = GetLastInputTick();
         tracker.OnIdle(docName, docId, now);
-        string curCat = tracker.GetCurrentSegment().Item1;
-        if (curCat == "IDLE") Log("IDLE | " + docName);
+        if (tracker.GetCurrentSegment().state == "IDLE") Log("IDLE | " + docName);
         SafeRefreshDashboard();
         return 0;
     }
@@ -882,7 +873,7 @@ public partial class AlnoNorAddin : ISwAddin {
 
     string GetActiveDocName() {
         try {
-            ModelDoc2 doc = (ModelDoc2)swApp.IActiveDoc2;
+            ModelDoc2 doc = swApp.IActiveDoc2;
             if (doc == null) return "(none)";
             string path = doc.GetPathName();
             if (string.IsNullOrEmpty(path))
@@ -898,7 +889,7 @@ public partial class AlnoNorAddin : ISwAddin {
     /// </summary>
     string GetActiveDocId() {
         try {
-            ModelDoc2 doc = (ModelDoc2)swApp.IActiveDoc2;
+            ModelDoc2 doc = swApp.IActiveDoc2;
             if (doc == null) return "(none)";
             string path = doc.GetPathName();
             if (!string.IsNullOrEmpty(path))
