@@ -31,20 +31,18 @@ public static class HtmlBuilder
 
         // Include current in-memory segment that hasn't flushed to DB yet
         string currentDoc = null, currentState = null, currentFileId = null;
-        long currentSegSec = 0;
+        long currentStart = 0;
         if (_tracker != null)
         {
             var cur = _tracker.GetCurrentSegment();
-            var curName = cur.doc; var curState = cur.state;
-            long curSeconds = cur.start;
             currentFileId = _tracker.GetCurrentFileId();
             // The current segment is only merged when it has a name, a state and a start time. A
             // start of 0 means no segment is open.
-            if (curName != null && curState != null && curSeconds > 0)
+            if (cur.doc != null && cur.state != null && cur.start > 0)
             {
-                currentDoc = curName;
-                currentState = curState;
-                currentSegSec = curSeconds;
+                currentDoc = cur.doc;
+                currentState = cur.state;
+                currentStart = cur.start;
             }
         }
 
@@ -69,7 +67,7 @@ public static class HtmlBuilder
         catch { }
 
         if (currentDoc != null && currentState != null)
-            rows.Add((currentDoc, currentFileId ?? "", currentState, currentSegSec, now));
+            rows.Add((currentDoc, currentFileId ?? "", currentState, currentStart, now));
 
         // ── Group segments by (file, doc) ──
         var grouped = new Dictionary<string, List<(string state, long startTs, long endTs)>>();
@@ -165,9 +163,7 @@ public static class HtmlBuilder
             }
             Flush();
 
-            long sessionCount = sessionIdx;
-
-            docSummaries[kvp.Key] = (docName, fileId, docTotalActive, docTotalIdle, sessionCount);
+            docSummaries[kvp.Key] = (docName, fileId, docTotalActive, docTotalIdle, sessionIdx);
         }
 
         // Sessions from all documents are listed newest first by session start.
@@ -177,8 +173,7 @@ public static class HtmlBuilder
         var docsBuilder = new StringBuilder();
         foreach (var kvp in docSummaries)
         {
-            string docRowData = "";
-            docsBuilder.Append($"<tr{docRowData} data-key='{EscAttr(kvp.Key)}' onclick=\"selectDoc('{EscJS(kvp.Value.docName)}', '{EscJS(kvp.Key)}', this)\"><td>{HE(kvp.Value.docName)}</td><td class='font-mono'>{FmtDur(kvp.Value.sesActive)}</td><td class='font-mono'>{FmtDur(kvp.Value.sesIdle)}</td><td>{kvp.Value.sessions}</td></tr>");
+            docsBuilder.Append($"<tr data-key='{EscAttr(kvp.Key)}' onclick=\"selectDoc('{EscJS(kvp.Value.docName)}', '{EscJS(kvp.Key)}', this)\"><td>{HE(kvp.Value.docName)}</td><td class='font-mono'>{FmtDur(kvp.Value.sesActive)}</td><td class='font-mono'>{FmtDur(kvp.Value.sesIdle)}</td><td>{kvp.Value.sessions}</td></tr>");
         }
 
         // Build Sessions Table HTML
@@ -354,18 +349,16 @@ function selectSession(sessionKey, row) {{
         long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
 
         string currentDoc = null, currentState = null, currentFileId = null;
-        long currentSegSec = 0;
+        long currentStart = 0;
         if (_tracker != null)
         {
             var cur = _tracker.GetCurrentSegment();
-            var curName = cur.doc; var curState = cur.state;
-            long curSeconds = cur.start;
             currentFileId = _tracker.GetCurrentFileId();
-            if (curName != null && curState != null && curSeconds > 0)
+            if (cur.doc != null && cur.state != null && cur.start > 0)
             {
-                currentDoc = curName;
-                currentState = curState;
-                currentSegSec = curSeconds;
+                currentDoc = cur.doc;
+                currentState = cur.state;
+                currentStart = cur.start;
             }
         }
 
@@ -391,7 +384,7 @@ function selectSession(sessionKey, row) {{
         catch { }
 
         if (currentDoc != null && currentState != null)
-            rows.Add((currentDoc, currentFileId ?? "", currentState, currentSegSec, now));
+            rows.Add((currentDoc, currentFileId ?? "", currentState, currentStart, now));
 
         var grouped = new Dictionary<string, List<(string state, long startTs, long endTs)>>();
         foreach (var (docName, fileId, state, startTs, endTs) in rows)
@@ -464,8 +457,7 @@ function selectSession(sessionKey, row) {{
             }
             Flush();
 
-            long sessionCount = sessionIdx;
-            docSummaries[kvp.Key] = (docName, fileId, docTotalActive, docTotalIdle, sessionCount);
+            docSummaries[kvp.Key] = (docName, fileId, docTotalActive, docTotalIdle, sessionIdx);
         }
 
         allSessions.Sort((a, b) => b.sesStart.CompareTo(a.sesStart));
@@ -473,8 +465,7 @@ function selectSession(sessionKey, row) {{
         var docsBuilder = new StringBuilder();
         foreach (var kvp in docSummaries)
         {
-            string docRowData = "";
-            docsBuilder.Append($"<tr{docRowData} data-key='{EscAttr(kvp.Key)}' onclick=\"selectDoc('{EscJS(kvp.Value.docName)}', '{EscJS(kvp.Key)}', this)\"><td>{HE(kvp.Value.docName)}</td><td class='font-mono'>{FmtDur(kvp.Value.sesActive)}</td><td class='font-mono'>{FmtDur(kvp.Value.sesIdle)}</td><td>{kvp.Value.sessions}</td></tr>");
+            docsBuilder.Append($"<tr data-key='{EscAttr(kvp.Key)}' onclick=\"selectDoc('{EscJS(kvp.Value.docName)}', '{EscJS(kvp.Key)}', this)\"><td>{HE(kvp.Value.docName)}</td><td class='font-mono'>{FmtDur(kvp.Value.sesActive)}</td><td class='font-mono'>{FmtDur(kvp.Value.sesIdle)}</td><td>{kvp.Value.sessions}</td></tr>");
         }
 
         var sessionsBuilder = new StringBuilder();
@@ -501,8 +492,8 @@ function selectSession(sessionKey, row) {{
         }
         segJsonBuilder.Append("}");
 
-        string allRowsHtml = docsBuilder.Length > 0 ? docsBuilder.ToString() : "<tr><td colspan='4' class='empty-message'>No data yet</td></tr>";
-        string allRowsHtml2 = sessionsBuilder.Length > 0 ? sessionsBuilder.ToString() : "<tr><td colspan='6' class='empty-message'>No sessions yet</td></tr>";
+        string docsHtml = docsBuilder.Length > 0 ? docsBuilder.ToString() : "<tr><td colspan='4' class='empty-message'>No data yet</td></tr>";
+        string sessionsHtml = sessionsBuilder.Length > 0 ? sessionsBuilder.ToString() : "<tr><td colspan='6' class='empty-message'>No sessions yet</td></tr>";
         string segmentsHtml = "<tr><td colspan='4' class='empty-message'>Click a session to view segments</td></tr>";
 
         if (selectedSession != null && sessionSegments.TryGetValue(selectedSession, out var selSegs))
@@ -521,8 +512,8 @@ function selectSession(sessionKey, row) {{
 
         // The row HTML is placed inside single-quoted JavaScript strings. Backslashes are escaped
         // first, so the escapes added for quotes and newlines are not doubled again.
-        string script = $"document.getElementById('docs-body').innerHTML = '{allRowsHtml.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\n", "\\n")}';" +
-                        $"document.getElementById('sessions-body').innerHTML = '{allRowsHtml2.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\n", "\\n")}';" +
+        string script = $"document.getElementById('docs-body').innerHTML = '{docsHtml.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\n", "\\n")}';" +
+                        $"document.getElementById('sessions-body').innerHTML = '{sessionsHtml.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\n", "\\n")}';" +
                         $"segmentsData = {segJsonBuilder};" +
                         $"currentDoc = {jsDoc};" +
                         $"currentDocKey = {(selectedDocKey != null ? $"\"{EscJS(selectedDocKey)}\"" : "null")};" +
