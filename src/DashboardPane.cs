@@ -556,7 +556,7 @@ public class DashboardPane : UserControl
             long nowTs = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             // The update check is tied to dashboard refreshes, at most once every 1800 s per pane
             // instance. The first refresh always checks, because _lastUpdateCheck starts at 0.
-            if (nowTs - _lastUpdateCheck > 1800) // 30 minutes
+            if (nowTs - _lastUpdateCheck > UpdateCheckIntervalSeconds)
             {
                 _lastUpdateCheck = nowTs;
                 SendUpdateInfo();
@@ -647,8 +647,7 @@ public class DashboardPane : UserControl
     {
         try
         {
-            DateTimeOffset nowOffset = DateTimeOffset.UtcNow;
-            long now = nowOffset.ToUnixTimeSeconds();
+            long now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             bool usesFileId = filterFileIds.Count > 0;
             // The file_ids come in as stored, already unescaped. The live-segment match below uses
             // this same list.
@@ -799,8 +798,7 @@ public class DashboardPane : UserControl
             var rows = new List<ReportRow>();
             foreach (var session in sessionRows)
             {
-                long totalMins = session.totalActive;
-                string totalStr = totalMins >= 60 ? FmtSeconds(totalMins) : "0m";
+                string totalStr = session.totalActive >= 60 ? FmtSeconds(session.totalActive) : "0m";
                 var d = DateTime.ParseExact(session.date, "yyyy-MM-dd", null);
                 rows.Add(new ReportRow
                 {
@@ -1221,7 +1219,7 @@ public class DashboardPane : UserControl
             }
 
             var rows = new List<(string dateKey, string doc, string fileId, long start, long end, long active)>();
-            var idleDeltaBySession = new Dictionary<string, long>();
+            var idleByDateDoc = new Dictionary<string, long>();
 
             using (var conn = new SQLiteConnection($"Data Source={DbPath};Version=3;"))
             {
@@ -1287,7 +1285,7 @@ public class DashboardPane : UserControl
                         while (reader.Read())
                         {
                             string idleKey = reader.GetString(0) + "|" + reader.GetString(1) + "|" + reader.GetString(2);
-                            idleDeltaBySession[idleKey] = reader.GetInt64(3);
+                            idleByDateDoc[idleKey] = reader.GetInt64(3);
                         }
                     }
                 }
@@ -1299,28 +1297,27 @@ public class DashboardPane : UserControl
                 string liveFid = HtmlBuilder.Tracker.GetCurrentFileId() ?? "";
                 if (liveState != null && liveDoc != null && liveStart > 0 && liveStart >= startTs && liveStart <= endTs && !IsHidden(liveDoc, liveFid))
                 {
-                    DateTimeOffset liveStartOffset = DateTimeOffset.FromUnixTimeSeconds(liveStart);
-                    string liveDateKey = liveStartOffset.ToLocalTime().ToString("yyyy-MM-dd");
+                    string liveDateKey = DateTimeOffset.FromUnixTimeSeconds(liveStart).ToLocalTime().ToString("yyyy-MM-dd");
                     // The elapsed time of the live segment. It is counted as active or as idle
                     // depending on its state.
-                    long liveActive = now - liveStart;
+                    long liveElapsed = now - liveStart;
 
                     int existing = rows.FindIndex(r => r.dateKey == liveDateKey && r.doc == liveDoc && r.fileId == liveFid);
                     if (existing >= 0)
                     {
                         var r = rows[existing];
-                        rows[existing] = (r.dateKey, r.doc, r.fileId, r.start, Math.Max(r.end, now), r.active + (liveState == "ACTIVE" ? liveActive : 0));
+                        rows[existing] = (r.dateKey, r.doc, r.fileId, r.start, Math.Max(r.end, now), r.active + (liveState == "ACTIVE" ? liveElapsed : 0));
                     }
                     else
                     {
-                        rows.Add((liveDateKey, liveDoc, liveFid, liveStart, now, liveState == "ACTIVE" ? liveActive : 0));
+                        rows.Add((liveDateKey, liveDoc, liveFid, liveStart, now, liveState == "ACTIVE" ? liveElapsed : 0));
                     }
 
                     if (liveState == "IDLE")
                     {
                         string idleKey = liveDateKey + "|" + liveDoc + "|" + liveFid;
-                        if (!idleDeltaBySession.ContainsKey(idleKey)) idleDeltaBySession[idleKey] = 0;
-                        idleDeltaBySession[idleKey] += liveActive;
+                        if (!idleByDateDoc.ContainsKey(idleKey)) idleByDateDoc[idleKey] = 0;
+                        idleByDateDoc[idleKey] += liveElapsed;
                     }
                 }
             }
@@ -1329,7 +1326,7 @@ public class DashboardPane : UserControl
             foreach (var r in rows)
             {
                 string idleKey = r.dateKey + "|" + r.doc + "|" + r.fileId;
-                long idle = idleDeltaBySession.ContainsKey(idleKey) ? idleDeltaBySession[idleKey] : 0;
+                long idle = idleByDateDoc.ContainsKey(idleKey) ? idleByDateDoc[idleKey] : 0;
 
                 string startTime = DateTimeOffset.FromUnixTimeSeconds(r.start).ToLocalTime().ToString("HH:mm");
                 string endTime = DateTimeOffset.FromUnixTimeSeconds(r.end).ToLocalTime().ToString("HH:mm");
@@ -3400,16 +3397,16 @@ public class DashboardPane : UserControl
                 Generated = DateTime.Now.ToString("dd MMM yyyy, h:mm tt")
             };
 
-            foreach (var kv in projectMap.Values.OrderByDescending(g => g.files.Sum(f => f.activeSec)).ThenBy(g => g.name))
+            foreach (var project in projectMap.Values.OrderByDescending(g => g.files.Sum(f => f.activeSec)).ThenBy(g => g.name))
             {
                 // Minutes are rounded per file and then summed, so project totals match the
                 // per-file figures shown.
-                long activeMin = kv.files.Sum(f => TimeFmt.SecsToDisplayMinutes(f.activeSec));
-                long idleMin   = kv.files.Sum(f => TimeFmt.SecsToDisplayMinutes(f.idleSec));
+                long activeMin = project.files.Sum(f => TimeFmt.SecsToDisplayMinutes(f.activeSec));
+                long idleMin   = project.files.Sum(f => TimeFmt.SecsToDisplayMinutes(f.idleSec));
                 data.ProjectRows.Add(new SummaryRow
                 {
-                    Name      = kv.name,
-                    FileCount = kv.files.Count,
+                    Name      = project.name,
+                    FileCount = project.files.Count,
                     Active    = TimeFmt.FmtMinutes(activeMin),
                     Idle      = TimeFmt.FmtMinutes(idleMin),
                     Total     = TimeFmt.FmtMinutes(activeMin + idleMin)
