@@ -334,13 +334,13 @@ public class ReportForm : Form
             MatchCollection entries = Regex.Matches(json, @"\{[^}]*\}");
             foreach (Match m in entries)
             {
-                Match dM = Regex.Match(m.Value, @"""description""\s*:\s*""([^""]*)""");
-                Match mM = Regex.Match(m.Value, @"""minutes""\s*:\s*(\d+)");
+                Match descMatch = Regex.Match(m.Value, @"""description""\s*:\s*""([^""]*)""");
+                Match minutesMatch = Regex.Match(m.Value, @"""minutes""\s*:\s*(\d+)");
                 // Entries missing a description or a whole-number minutes value are skipped; a
                 // minutes value too large for int throws and the catch returns only entries parsed
                 // so far.
-                if (dM.Success && mM.Success)
-                    result.Add((dM.Groups[1].Value, int.Parse(mM.Groups[1].Value)));
+                if (descMatch.Success && minutesMatch.Success)
+                    result.Add((descMatch.Groups[1].Value, int.Parse(minutesMatch.Groups[1].Value)));
             }
         }
         catch { }
@@ -351,12 +351,12 @@ public class ReportForm : Form
     {
         // Strings without "h" or "m" parts, such as seconds-only text, yield 0.
         if (string.IsNullOrEmpty(str) || str == "0m") return 0;
-        int m = 0;
-        Match h = Regex.Match(str, @"(\d+)h");
-        Match mM = Regex.Match(str, @"(\d+)m");
-        if (h.Success) m += int.Parse(h.Groups[1].Value) * 60;
-        if (mM.Success) m += int.Parse(mM.Groups[1].Value);
-        return m;
+        int minutes = 0;
+        Match hoursMatch = Regex.Match(str, @"(\d+)h");
+        Match minutesMatch = Regex.Match(str, @"(\d+)m");
+        if (hoursMatch.Success) minutes += int.Parse(hoursMatch.Groups[1].Value) * 60;
+        if (minutesMatch.Success) minutes += int.Parse(minutesMatch.Groups[1].Value);
+        return minutes;
     }
 
     private static string EscJson(string s) =>

@@ -66,20 +66,20 @@ public class SummaryReportForm : Form
 
     private string BuildHtml()
     {
-        var sb = new StringBuilder();
+        var projectRows = new StringBuilder();
         // An empty list still gets one row spanning all five columns, so the table never shows
         // only its header.
         if (_data.ProjectRows.Count == 0)
-            sb.Append("<tr><td colspan=\"5\" class=\"empty-row\">No allocated project time in this period</td></tr>");
+            projectRows.Append("<tr><td colspan=\"5\" class=\"empty-row\">No allocated project time in this period</td></tr>");
         else foreach (var r in _data.ProjectRows)
-            sb.Append("<tr><td>" + HE(r.Name) + "</td><td class=\"right\">" + r.FileCount + "</td><td class=\"right\">" + HE(r.Active) + "</td><td class=\"right\">" + HE(r.Idle) + "</td><td class=\"right\">" + HE(r.Total) + "</td></tr>");
+            projectRows.Append("<tr><td>" + HE(r.Name) + "</td><td class=\"right\">" + r.FileCount + "</td><td class=\"right\">" + HE(r.Active) + "</td><td class=\"right\">" + HE(r.Idle) + "</td><td class=\"right\">" + HE(r.Total) + "</td></tr>");
 
-        var sb2 = new StringBuilder();
+        var unallocRows = new StringBuilder();
         // This table has no Files column, so the placeholder spans four columns.
         if (_data.UnallocRows.Count == 0)
-            sb2.Append("<tr><td colspan=\"4\" class=\"empty-row\">No unallocated files</td></tr>");
+            unallocRows.Append("<tr><td colspan=\"4\" class=\"empty-row\">No unallocated files</td></tr>");
         else foreach (var r in _data.UnallocRows)
-            sb2.Append("<tr><td>" + HE(r.Name) + "</td><td class=\"right\">" + HE(r.Active) + "</td><td class=\"right\">" + HE(r.Idle) + "</td><td class=\"right\">" + HE(r.Total) + "</td></tr>");
+            unallocRows.Append("<tr><td>" + HE(r.Name) + "</td><td class=\"right\">" + HE(r.Active) + "</td><td class=\"right\">" + HE(r.Idle) + "</td><td class=\"right\">" + HE(r.Total) + "</td></tr>");
 
         // The print bar has the no-print class, so the print media rule hides it from printed and
         // PDF output. Its negative margins cancel the 40px body padding, so the bar runs edge to
@@ -116,14 +116,14 @@ public class SummaryReportForm : Form
             "    <h2 class=\"section-title\">Project Summary</h2>\n" +
             "    <table>\n" +
             "        <thead><tr><th>Project</th><th class=\"right\">Files</th><th class=\"right\">Active</th><th class=\"right\">Idle</th><th class=\"right\">Total</th></tr></thead>\n" +
-            "        <tbody>" + sb + "</tbody>\n" +
+            "        <tbody>" + projectRows + "</tbody>\n" +
             "    </table>\n" +
             "</div>\n" +
             "<div class=\"section\">\n" +
             "    <h2 class=\"section-title\">Unallocated Files</h2>\n" +
             "    <table>\n" +
             "        <thead><tr><th>File</th><th class=\"right\">Active</th><th class=\"right\">Idle</th><th class=\"right\">Total</th></tr></thead>\n" +
-            "        <tbody>" + sb2 + "</tbody>\n" +
+            "        <tbody>" + unallocRows + "</tbody>\n" +
             "    </table>\n" +
             "</div>\n" +
             "</body></html>";

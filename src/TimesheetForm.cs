@@ -215,14 +215,14 @@ public class TimesheetForm : Form
     private TimesheetReportData BuildWeeklyReport(int weekOffset) 
     {
         DateTime now = DateTime.Now.Date;
-        int weekStart = (int)now.DayOfWeek;
+        int daysSinceMonday = (int)now.DayOfWeek;
         // Convert DayOfWeek (Sunday = 0) into days since Monday, so weeks run Monday to Sunday.
         // For example, Sunday becomes 6 and Wednesday (3) becomes 2, so Monday is two days back.
-        weekStart = weekStart == 0 ? 6 : weekStart - 1; 
+        daysSinceMonday = daysSinceMonday == 0 ? 6 : daysSinceMonday - 1; 
 
         // A negative weekOffset moves to earlier weeks. For example, -1 with today a Wednesday
         // gives now - 2 - 7 days, the previous week's Monday.
-        DateTime monday = now.AddDays(-weekStart + (weekOffset * 7));
+        DateTime monday = now.AddDays(-daysSinceMonday + (weekOffset * 7));
         DateTime sunday = monday.AddDays(6);
         
         // The DateTime has Kind Unspecified, so the conversion to DateTimeOffset applies the local
@@ -277,17 +277,17 @@ public class TimesheetForm : Form
             }
         }
         
-        string currentState; string currentDoc; long currentSec; string currentFileId;
+        string currentState; string currentDoc; long currentStart; string currentFileId;
         if (HtmlBuilder.Tracker != null)
         {
-            (currentState, currentDoc, currentSec, _) = HtmlBuilder.Tracker.GetCurrentSegment();
+            (currentState, currentDoc, currentStart, _) = HtmlBuilder.Tracker.GetCurrentSegment();
             currentFileId = HtmlBuilder.Tracker.GetCurrentFileId() ?? "";
             // The tracker's in-progress segment is not yet in the table, so it is appended with
             // end = now. It is only added if it started at or before the window end; the clamp
             // below trims anything outside.
-            if (currentState != null && currentDoc != null && currentSec > 0 && currentSec <= endTs)
+            if (currentState != null && currentDoc != null && currentStart > 0 && currentStart <= endTs)
             {
-                rows.Add((currentDoc, currentFileId, currentState, currentSec, now));
+                rows.Add((currentDoc, currentFileId, currentState, currentStart, now));
             }
         }
         
