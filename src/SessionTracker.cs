@@ -75,11 +75,11 @@ public class SessionTracker
         currentDoc = docName;
         currentFileId = fileId;
 
-        int persistedSessionId;
+        int cachedSessionId;
         // Reuses the id cached for this file during this run, otherwise 0 so OnActive looks it up
         // again.
-        if (!string.IsNullOrEmpty(fileId) && _runtimeSessionIds.TryGetValue(fileId, out persistedSessionId))
-            currentSessionId = persistedSessionId;
+        if (!string.IsNullOrEmpty(fileId) && _runtimeSessionIds.TryGetValue(fileId, out cachedSessionId))
+            currentSessionId = cachedSessionId;
         else
             currentSessionId = 0;
     }
